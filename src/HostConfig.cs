@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
+using Il2CppInterop.Runtime;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
@@ -94,6 +95,27 @@ internal static partial class HostConfig {
     w.WriteValueSafe(msg);
     nm.CustomMessagingManager.SendNamedMessageToAll(messageName, w, NetworkDelivery.ReliableFragmentedSequenced);
     if (msg != lastSent) { lastSent = msg; Plugin.Log.LogInfo("Sending this game's settings to all players."); }
+  }
+
+  private static void ClientTick(NetworkManager nm) {
+    var messaging = nm.CustomMessagingManager;
+    if (messaging == null) return;
+    // Registered once per messaging manager; a new game brings a new one.
+    if (registeredOn != messaging.Pointer) {
+      handler ??= DelegateSupport.ConvertDelegate<CustomMessagingManager.HandleNamedMessageDelegate>(
+                    (Action<ulong, FastBufferReader>)OnReceived);
+      messaging.RegisterNamedMessageHandler(messageName, handler);
+      registeredOn = messaging.Pointer;
+      joinedAt = Time.unscaledTime;
+      warnedMissing = false;
+    }
+    // No word from the host three resends after joining: the host lacks the mod. Its settings are
+    // applied as an override, so Restore brings the user's back, and a later host message still wins.
+    if (heardFromHost || warnedMissing || Time.unscaledTime < joinedAt + 3 * 1.5f) return;
+    if (!overriding) Begin();
+    warnedMissing = true;
+    foreach (var kv in whenHostLacksMod) Set(kv.Key, kv.Value);
+    Plugin.Log.LogWarning($"The host doesn't run {Plugin.Name}, so it is off in this game.");
   }
 
   private static void OnReceived(ulong sender, FastBufferReader reader) {

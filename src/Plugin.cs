@@ -95,6 +95,20 @@ namespace TripleInfusion
         }
         private static int hasValueAt = -1;
         private static int valueAt = -1;
+
+        // .NET's corlib and Unity's order Nullable<T>'s fields differently, so the layout is read from
+        // the runtime's own Nullable<int> class. IL2CPP's offsets of a value type's fields count the
+        // boxed object's header, which is taken off.
+        private static void NullableLayout()
+        {
+            if (hasValueAt >= 0) return;
+            var nullable = Il2CppClassPointerStore<Il2CppSystem.Nullable<int>>.NativeClassPtr;
+            var hasValue = IL2CPP.GetIl2CppField(nullable, "has_value");
+            if (hasValue == System.IntPtr.Zero) hasValue = IL2CPP.GetIl2CppField(nullable, "hasValue");
+            int header = (int)IL2CPP.il2cpp_object_header_size();
+            valueAt = (int)IL2CPP.il2cpp_field_get_offset(IL2CPP.GetIl2CppField(nullable, "value")) - header;
+            hasValueAt = (int)IL2CPP.il2cpp_field_get_offset(hasValue) - header;
+        }
     }
 
 }
