@@ -51,6 +51,7 @@ namespace TripleInfusion
             // on their first call.
             harmony.PatchAll(typeof(InfusionPatches));
             harmony.PatchAll(typeof(HostSettings));
+            harmony.PatchAll(typeof(Names));
 
             Diagnostics.Install();
 

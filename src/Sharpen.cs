@@ -145,14 +145,15 @@ namespace TripleInfusion
             => third.TryGetValue((client, spell), out element);
 
         /// <summary>
-        /// Core elements the spell lacks and the last shop's unlock map doesn't forbid.
+        /// Core elements the last shop's unlock map doesn't forbid; the spell's own only with
+        /// AllowRepeatElements.
         /// </summary>
         private static List<ElementType> NewElements(List<ElementType> current)
         {
             var result = new List<ElementType>();
             foreach (var element in CoreElements)
             {
-                if (current.Contains(element)) continue;
+                if (!HostSettings.AllowRepeat && current.Contains(element)) continue;
                 try
                 {
                     // An element missing from the map counts as unlocked. Only an explicit false
