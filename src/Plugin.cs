@@ -104,11 +104,9 @@ namespace TripleInfusion
         {
             if (hasValueAt >= 0) return;
             var nullable = Il2CppClassPointerStore<Il2CppSystem.Nullable<int>>.NativeClassPtr;
-            var hasValue = IL2CPP.GetIl2CppField(nullable, "has_value");
-            if (hasValue == System.IntPtr.Zero) hasValue = IL2CPP.GetIl2CppField(nullable, "hasValue");
             int header = (int)IL2CPP.il2cpp_object_header_size();
             valueAt = (int)IL2CPP.il2cpp_field_get_offset(IL2CPP.GetIl2CppField(nullable, "value")) - header;
-            hasValueAt = (int)IL2CPP.il2cpp_field_get_offset(hasValue) - header;
+            hasValueAt = (int)IL2CPP.il2cpp_field_get_offset(IL2CPP.GetIl2CppField(nullable, "has_value")) - header;
         }
     }
 

@@ -48,7 +48,7 @@ namespace BepInEx.Unity.IL2CPP
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
             Log = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }
 
         public ManualLogSource Log { get; }
@@ -218,11 +218,10 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> entries = new();
         private readonly Dictionary<(string, string), string> written = new();   // (section, key) -> value in the file
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             if (File.Exists(configPath)) Read();
-            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }

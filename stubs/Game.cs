@@ -280,27 +280,20 @@ public class ElementEffectExecutor : Il2CppObjectBase
 
 public class RunManager : NetworkBehaviour
 {
-    public bool RunStarted { get; private set; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnNetworkSpawn() => RunStarted = false;
+    public void OnNetworkSpawn() { }
 
     // Netcode's ServerRpc: the caller's call is the send stage; on a host, Netcode then runs it again at
-    // the server stage, where the run starts.
+    // the server stage, where the game starts the run.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartRunOnServerRpc()
     {
-        if (__rpc_exec_stage == __RpcExecStage.Server)
-        {
-            RunStarted = true;
-            return;
-        }
-        if (NetworkManager.Singleton is not { IsServer: true }) return;
+        if (__rpc_exec_stage == __RpcExecStage.Server || NetworkManager.Singleton is not { IsServer: true }) return;
         __rpc_exec_stage = __RpcExecStage.Server;
         try { StartRunOnServerRpc(); }
         finally { __rpc_exec_stage = __RpcExecStage.None; }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnDestroy() => RunStarted = false;
+    public void OnDestroy() { }
 }
