@@ -68,16 +68,14 @@ namespace BepInEx.Logging
 
     public class LogEventArgs : EventArgs
     {
-        public LogEventArgs(object data, LogLevel level, ManualLogSource source)
+        public LogEventArgs(object data, LogLevel level)
         {
             Data = data;
             Level = level;
-            Source = source;
         }
 
         public object Data { get; }
         public LogLevel Level { get; }
-        public ManualLogSource Source { get; }
     }
 
     public class ManualLogSource
@@ -95,7 +93,7 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data)
         {
             Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
-            LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
+            LogEvent?.Invoke(this, new LogEventArgs(data, level));
         }
     }
 }
