@@ -175,8 +175,9 @@ namespace TripleInfusion
                 // than throwing.
                 third[(client, spell)] = newElement;
                 // Only the owner's instance clears pending, since pending tracks the local
-                // player's shop alone.
-                if (__instance.IsOwner) pending.Remove(spell);
+                // player's shop alone; with no listening NetworkManager, the single player's does.
+                var nm = NetworkManager.Singleton;
+                if (__instance.IsOwner || nm == null || !nm.IsListening) pending.Remove(spell);
 
                 Plugin.Log.LogInfo($"Third infusion: player {client} {spell} + {newElement} (now {__instance.GetElement(spell)} + {newElement}).");
                 // Returning false skips the vanilla AddInfusion, so the spell's stored element

@@ -298,8 +298,9 @@ namespace TripleInfusion
                 // AddInfusion, so the spell keeps its two-core element.
                 third[(owner, spell)] = newElement;
                 // Every player's stats pass through here. pending is local shop state, so only the
-                // owning player's entry is cleared.
-                if (__instance.IsOwner) pending.Remove(spell);
+                // owning player's entry is cleared, or the only player's with no network session.
+                var network = NetworkManager.Singleton;
+                if (__instance.IsOwner || network == null || !network.IsListening) pending.Remove(spell);
 
                 var pair = __instance.GetElement(spell);
                 var name = Names.NameFor(Cores(pair), newElement);

@@ -123,6 +123,13 @@ public class InfusionTests
         player.AddInfusion(SpellType.Nova, Fire);
         player.AddInfusion(SpellType.Nova, Ice);
         Assert.Equal(FireIce, player.GetElement(SpellType.Nova));
+
+        // Single-player with no listening network manager: the pick ends the offer too.
+        player = NewRun(Fire, Lightning);
+        Unity.Netcode.NetworkManager.Singleton.Shutdown();
+        Assert.True(Offered(21));
+        new InfusionShop(player, Spell, new StoreItemDatabase()).Pick(0);
+        Assert.StartsWith("Infuse your Bolt", new InfusionShop(player, Spell, new StoreItemDatabase()).Cards[0].Text);
     }
 
     [Fact]
