@@ -18,8 +18,7 @@ internal static class Diagnostics {
 
   internal static void Install() {
     try {
-      callback = DelegateSupport.ConvertDelegate<Application.LogCallback>(
-        (Action<string, string, LogType>)OnLog);
+      callback = DelegateSupport.ConvertDelegate<Application.LogCallback>(OnLog);
       Application.logMessageReceived += callback;
     } catch (Exception e) { Plugin.Log.LogWarning($"Diagnostics unavailable: {e.Message}"); }
   }

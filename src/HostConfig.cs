@@ -102,8 +102,7 @@ internal static partial class HostConfig {
     if (messaging == null) return;
     // Registered once per messaging manager; a new game brings a new one.
     if (registeredOn != messaging.Pointer) {
-      handler ??= DelegateSupport.ConvertDelegate<CustomMessagingManager.HandleNamedMessageDelegate>(
-                    (Action<ulong, FastBufferReader>)OnReceived);
+      handler ??= DelegateSupport.ConvertDelegate<CustomMessagingManager.HandleNamedMessageDelegate>(OnReceived);
       messaging.RegisterNamedMessageHandler(messageName, handler);
       registeredOn = messaging.Pointer;
       joinedAt = Time.unscaledTime;

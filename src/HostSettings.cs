@@ -39,8 +39,7 @@ static class HostSettings {
       if (nm == null || nm.IsServer || nm.CustomMessagingManager == null) return;
       // The delegate is converted once and reused on every spawn, so a second registration does
       // not create another wrapper.
-      handler ??= DelegateSupport.ConvertDelegate<CustomMessagingManager.HandleNamedMessageDelegate>(
-                    (Action<ulong, FastBufferReader>)OnReceived);
+      handler ??= DelegateSupport.ConvertDelegate<CustomMessagingManager.HandleNamedMessageDelegate>(OnReceived);
       nm.CustomMessagingManager.RegisterNamedMessageHandler(MessageName, handler);
     } catch (Exception e) { Plugin.Log.LogError($"Host settings (listen): {e}"); }
   }

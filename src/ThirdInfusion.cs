@@ -2,15 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Unity.IL2CPP;
-using BepInEx.Logging;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using TMPro;
 using Unity.Netcode;
-using UnityEngine.Localization.Components;
 
 namespace TripleInfusion
 {
@@ -204,8 +197,7 @@ namespace TripleInfusion
         {
             try
             {
-                // StoreItemDatabase is reached through the base generator type.
-                var items = ((StoreInventoryGenerator)generator).StoreItemDatabase?.GetSpellInfusionItems();
+                var items = generator.StoreItemDatabase?.GetSpellInfusionItems();
                 // An empty or failed read keeps the last non-empty list.
                 if (items != null && items.Count > 0) allInfusionItems = items;
             }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using BepInEx.Logging;
-using TripleInfusion;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using BepInEx.Logging;
-using TripleInfusion;
 using UnityEngine;
 using Xunit;
 using static ElementType;
