@@ -313,11 +313,11 @@ namespace TripleInfusion
                 if (targetHealthContainer == null || targetHealthContainer.WasCollected) return;
                 // The hit is cloned so that setting the element doesn't change the original
                 // damageInfo that other postfixes may still read.
-                var third2 = damageInfo.ShallowClone(); // copy of the hit, carrying the third element
-                if (third2 == null) return;
-                third2.Element = e;
+                var thirdHit = damageInfo.ShallowClone(); // copy of the hit, carrying the third element
+                if (thirdHit == null) return;
+                thirdHit.Element = e;
                 applyingThird = true;
-                try { __instance.Execute(damage, third2, targetHealthContainer); }
+                try { __instance.Execute(damage, thirdHit, targetHealthContainer); }
                 finally { applyingThird = false; }
             }
             catch (Exception ex) { Plugin.Log.LogError($"Hit: {ex}"); }
